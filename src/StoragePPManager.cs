@@ -2035,8 +2035,8 @@ namespace StoragePP
             // Any entry kind not claimed by tabs 1 and 2 resets from tab 0. Indices outside 0..4
             // behave like tab 0.
             if (tabIndex == 1) tabFilter = e => e.IsTrainStation || e.IsTrainFuel;
-            else if (tabIndex == 2) tabFilter = e => e.IsCargoDepot;
-            else tabFilter = e => !e.IsTrainStation && !e.IsTrainFuel && !e.IsCargoDepot;
+            else if (tabIndex == 2) tabFilter = e => e.IsCargoDepot || e.IsCargoShip;
+            else tabFilter = e => !e.IsTrainStation && !e.IsTrainFuel && !e.IsCargoDepot && !e.IsCargoShip;
 
             int count = 0;
             foreach (StorageTypeEntry entry in _allStorageTypes)

@@ -711,7 +711,15 @@ public class StoragePPWindow : Column
     private void OnResetAllClicked()
     {
         int activeTab = _tabContainer.ActiveTabIndex ?? 0;
-        _manager.ResetTabToDefault(activeTab);
+        // The Shipyard tab (3) has no default to go back to, and the manager numbers the tabs
+        // after it one lower.
+        if (activeTab == 3)
+        {
+            _statusLabel.Value(Loc("Nothing to reset on this tab."));
+            _statusLabel.Color(COLOR_NOTE);
+            return;
+        }
+        _manager.ResetTabToDefault(activeTab > 3 ? activeTab - 1 : activeTab);
         _capacityValues.Clear();
         ClearTextFields();
         _throughputValues.Clear();
@@ -741,6 +749,28 @@ public class StoragePPWindow : Column
             if (kvp.Value.RootElement is UnityEngine.UIElements.TextField tf)
                 tf.value = "";
         }
+    }
+
+    /// <summary>The value in force for a row: the type-wide override where one is set, else the
+    /// game's default.</summary>
+    private int GetCurrentCapacity(StorageTypeEntry entry)
+    {
+        if (entry.IsThermal)
+        {
+            int heat = _manager.GetThermalProtoHeatOverride();
+            return heat > 0 ? heat : entry.DefaultCapacity;
+        }
+        if (entry.IsCargoShip) return _manager.GetCargoShipCurrentCapacity(entry.ProtoObj);
+        if (entry.IsTrainFuel) return _manager.GetFuelCurrentCapacity(entry.ProtoObj, entry.DefaultCapacity);
+        FieldInfo field;
+        if (entry.IsOreSorter)
+        {
+            if (!_manager.HasOreSorterCapacityOverride(((Proto)entry.ProtoObj).Id.Value)) return entry.DefaultCapacity;
+            field = entry.ProtoObj.GetType().GetField(entry.IsOreSorterOutput ? "OutputBuffersCapacity" : "InputBufferCapacity");
+        }
+        else
+            field = entry.IsTrainStation ? StoragePPManager.TrainStationCapacityProtoField : StoragePPManager.CargoCapacityProtoField;
+        return field?.GetValue(entry.ProtoObj) is Quantity q ? q.Value : entry.DefaultCapacity;
     }
 
     private void RefreshCapLabels()

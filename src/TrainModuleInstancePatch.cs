@@ -10,6 +10,7 @@ using Mafi.Unity.UiToolkit.Library;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Label = Mafi.Unity.UiToolkit.Library.Label;
+using TextField = UnityEngine.UIElements.TextField;
 
 namespace StoragePP
 {
