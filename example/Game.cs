@@ -55,7 +55,7 @@ namespace StoragePP.Example
         // The game keeps one inspector of each kind and reuses it for every building.
         private readonly Dictionary<Type, UiComponent> _inspectors = new Dictionary<Type, UiComponent>();
         private UiComponent _openInspector;
-        // The numbered elements of the last "show".
+        // The numbered elements of the screen, as "show" lists them.
         private List<VisualElement> _shown = new List<VisualElement>();
 
         /// <summary>Builds the save and loads the mod from modDirectory, as the game does.</summary>
@@ -125,7 +125,8 @@ namespace StoragePP.Example
         private string Act(string[] parts, int count, Func<VisualElement, string> action)
         {
             if (parts.Length < count || !int.TryParse(parts[1], out int n)) return "usage: " + parts[0] + " N ...";
-            if (_shown.Count == 0) ListElements();
+            // N is the number that "show" gives the element now.
+            ListElements();
             if (n < 1 || n > _shown.Count) return "No element " + n + " (run show).";
             return action(_shown[n - 1]);
         }
@@ -191,6 +192,7 @@ namespace StoragePP.Example
 
         private static string Type(VisualElement e, string text)
         {
+            if (!e.enabledInHierarchy) return "It is disabled.";
             switch (e)
             {
                 case TextField f: f.value = text; return "";
@@ -205,6 +207,7 @@ namespace StoragePP.Example
 
         private static string Slide(VisualElement e, float value)
         {
+            if (!e.enabledInHierarchy) return "It is disabled.";
             if (!(e is Slider s)) return "Not a slider.";
             s.value = value;
             return "";
@@ -360,22 +363,14 @@ namespace StoragePP.Example
                 case ThermalStorage t: return "heat " + t.HeatStored + "/" + t.HeatCapacity;
                 case OreSortingPlant o: return "input " + o.Capacity + ", sorted " + string.Join(", ", o.ProductsData.Select(kv => Buffer(kv.Value.Buffer)));
                 case TrainStationModule m: return "capacity " + m.Capacity + ", buffer " + Buffer(m.Buffer.ValueOrNull);
-                case TrainStationFuel f: return "buffers " + string.Join(", ", new[] { "m_primaryBuffer", "m_secondaryBuffer", "m_wasteBuffer" }
-                    .Select(n => Buffer(OptionalBuffer(f, n))));
+                case TrainStationFuel f: return "buffers " + string.Join(", ", new[] { f.PrimaryBuffer, f.SecondaryBuffer, f.WasteBuffer }
+                    .Select(b => Buffer(b.ValueOrNull)));
                 case CargoShipV2 ship: return "modules " + string.Join(", ", ship.Modules.Where(m => m.HasValue)
                     .Select(m => "capacity " + m.Value.Capacity + " buffer " + Buffer(m.Value.Buffer.ValueOrNull)));
                 case Shipyard y: return "cargo capacity " + y.CargoCapacity;
                 case Machine m: return "inputs " + string.Join(", ", m.InputBuffers.Select(Buffer)) + "; outputs " + string.Join(", ", m.OutputBuffers.Select(Buffer));
             }
             return "";
-        }
-
-        // The fuel module keeps its buffers to itself, as the game does; the host reads them the
-        // way a debugger would.
-        private static ProductBuffer OptionalBuffer(object entity, string field)
-        {
-            object option = entity.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(entity);
-            return option is Option<ProductBuffer> o ? o.ValueOrNull : null;
         }
     }
 }

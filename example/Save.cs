@@ -35,6 +35,7 @@ namespace StoragePP.Example
             ProductProto water = db.Add(new ProductProto("Water", "Water", fluid));
             ProductProto diesel = db.Add(new ProductProto("Diesel", "Diesel", fluid));
             ProductProto steam = db.Add(new ProductProto("SteamHi", "High pressure steam", fluid));
+            ProductProto exhaust = db.Add(new ProductProto("Exhaust", "Exhaust", fluid));
 
             // Storages of each form, a bigger tier of each to upgrade to, and the parking HQ.
             StorageProto unitT1 = AddStorage(db, "StorageUnit", "Unit storage", unit, 180);
@@ -75,7 +76,8 @@ namespace StoragePP.Example
             Add(em, new TrainStationModule(empty, trainsMultiplier));
 
             var fuelProto = db.Add(new TrainStationFuelProto("TrainStationFuel", "Train station fuel module",
-                new[] { new TrainStationFuelProto.FuelDefinition(new ProductQuantity(diesel, new Quantity(100))) }, new Duration(20)));
+                new[] { new TrainStationFuelProto.FuelDefinition(new ProductQuantity(diesel, new Quantity(100)),
+                    new ProductQuantity(water, new Quantity(40)), new ProductQuantity(exhaust, new Quantity(20))) }, new Duration(20)));
             Add(em, new TrainStationFuel(fuelProto));
 
             var depotProto = db.Add(new CargoDepotModuleProto("CargoDepotModuleLoose", "Cargo depot loose module", new Quantity(200),

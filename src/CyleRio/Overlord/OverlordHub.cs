@@ -89,7 +89,9 @@ namespace CyleRio.Overlord
             s_escape = escape;
             while (hud == null || hud.Toolbar == null)
                 yield return null;
-            if (AppDomain.CurrentDomain.GetData(ButtonKey) is UiComponent existing && existing.RootElement.panel != null)
+            // One button per HUD, whichever copy of this code added it.
+            if (AppDomain.CurrentDomain.GetData(ButtonKey) is UiComponent existing
+                && existing.RootElement.parent == hud.Toolbar.RootElement)
                 yield break;
             var button = new ButtonText(Button.General, Tr("Overlord").AsLoc(), () => Toggle(null, hud));
             button.Tooltip(Tr("Open or close the Bradelin++ Overlord window.").AsLoc());

@@ -25,9 +25,13 @@ namespace Mafi.Unity.Ui.Inspectors
     /// </summary>
     public abstract class EntityInspector<TEntity> : Window where TEntity : class, IEntity
     {
+        // The building's capacity, as the inspector shows it.
+        private readonly Label m_capacity = new Label(LocStrFormatted.Empty);
+
         protected EntityInspector(LocStrFormatted title)
             : base(title)
         {
+            Body.Add(m_capacity);
             RootElement.schedule.Execute(() =>
             {
                 if (Entity != null)
@@ -57,7 +61,12 @@ namespace Mafi.Unity.Ui.Inspectors
 
         protected abstract void OnActivated();
 
-        protected abstract void UpdateFigures();
+        protected abstract Quantity ShownCapacity { get; }
+
+        protected virtual void UpdateFigures()
+        {
+            m_capacity.Value(Format("Capacity", ShownCapacity));
+        }
 
         protected static LocStrFormatted Format(string label, object value)
         {
@@ -71,7 +80,6 @@ namespace Mafi.Unity.Ui.Inspectors
     /// </summary>
     public class StorageInspector : EntityInspector<Storage>
     {
-        private readonly Label m_capacity = new Label(LocStrFormatted.Empty);
         private readonly SingleProductPickerUi m_productPicker;
 
         public StorageInspector(ProtosDb protosDb)
@@ -91,7 +99,7 @@ namespace Mafi.Unity.Ui.Inspectors
             var highRow = new Row();
             highRow.Add(new Label("Alert when above".AsLoc()), highAlert);
 
-            Body.Add(m_capacity, m_productPicker, lowRow, highRow);
+            Body.Add(m_productPicker, lowRow, highRow);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -101,9 +109,11 @@ namespace Mafi.Unity.Ui.Inspectors
             UpdateFigures();
         }
 
+        protected override Quantity ShownCapacity => Entity.Capacity;
+
         protected override void UpdateFigures()
         {
-            m_capacity.Value(Format("Capacity", Entity.Capacity));
+            base.UpdateFigures();
             m_productPicker.SetProduct(Entity.StoredProduct.ValueOrNull);
         }
 
@@ -119,12 +129,9 @@ namespace Mafi.Unity.Ui.Inspectors
 
     public class CargoDepotModuleInspector : EntityInspector<CargoDepotModule>
     {
-        private readonly Label m_capacity = new Label(LocStrFormatted.Empty);
-
         public CargoDepotModuleInspector()
             : base("Cargo depot module".AsLoc())
         {
-            Body.Add(m_capacity);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -133,20 +140,14 @@ namespace Mafi.Unity.Ui.Inspectors
             UpdateFigures();
         }
 
-        protected override void UpdateFigures()
-        {
-            m_capacity.Value(Format("Capacity", Entity.Capacity));
-        }
+        protected override Quantity ShownCapacity => Entity.Capacity;
     }
 
     public class TrainStationModuleInspector : EntityInspector<TrainStationModule>
     {
-        private readonly Label m_capacity = new Label(LocStrFormatted.Empty);
-
         public TrainStationModuleInspector()
             : base("Train station module".AsLoc())
         {
-            Body.Add(m_capacity);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -155,20 +156,14 @@ namespace Mafi.Unity.Ui.Inspectors
             UpdateFigures();
         }
 
-        protected override void UpdateFigures()
-        {
-            m_capacity.Value(Format("Capacity", Entity.Capacity));
-        }
+        protected override Quantity ShownCapacity => Entity.Capacity;
     }
 
     public class TrainStationFuelInspector : EntityInspector<TrainStationFuel>
     {
-        private readonly Label m_capacity = new Label(LocStrFormatted.Empty);
-
         public TrainStationFuelInspector()
             : base("Train station fuel".AsLoc())
         {
-            Body.Add(m_capacity);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -177,20 +172,14 @@ namespace Mafi.Unity.Ui.Inspectors
             UpdateFigures();
         }
 
-        protected override void UpdateFigures()
-        {
-            m_capacity.Value(Format("Capacity", Entity.PrimaryBufferCapacity));
-        }
+        protected override Quantity ShownCapacity => Entity.PrimaryBufferCapacity;
     }
 
     public class ThermalStorageInspector : EntityInspector<ThermalStorage>
     {
-        private readonly Label m_capacity = new Label(LocStrFormatted.Empty);
-
         public ThermalStorageInspector()
             : base("Thermal storage".AsLoc())
         {
-            Body.Add(m_capacity);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -199,9 +188,6 @@ namespace Mafi.Unity.Ui.Inspectors
             UpdateFigures();
         }
 
-        protected override void UpdateFigures()
-        {
-            m_capacity.Value(Format("Capacity", Entity.HeatCapacity));
-        }
+        protected override Quantity ShownCapacity => Entity.HeatCapacity;
     }
 }
