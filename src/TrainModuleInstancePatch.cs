@@ -51,6 +51,8 @@ namespace StoragePP
 
         public static void TryApply(Harmony harmony)
         {
+            // Dispose removes the patches, so a new instance must patch OnActivated again.
+            s_patchedActivated.Clear();
             var asm = typeof(PanelWithHeader).Assembly;
 
             foreach (var name in InspectorTypeNames)
