@@ -23,16 +23,6 @@ namespace StoragePP.Tests
         /// <summary>The "Current: ..." label of the row named 'row' on the tab in view.</summary>
         private static string Current(Game game, string row) => TestGame.Text(game.Element(game.Find("Current:", game.Find(row))));
 
-        /// <summary>Sets one building's own capacity from its inspector's Custom Capacity panel.</summary>
-        private static void SetOwnCapacity(Game game, int id, string value)
-        {
-            game.Execute("inspect " + id);
-            if (!game.Show().Contains("Enter capacity...")) game.Click("Custom Capacity");
-            int field = game.Find("Enter capacity...");
-            game.Execute("type " + field + " " + value);
-            game.Click("Set", field);
-        }
-
         [Fact] // Job 1: the mod loads with its config file, the HUD button and the saved overrides on the buildings.
         public void Job01_LoadTheMod()
         {
@@ -69,7 +59,7 @@ namespace StoragePP.Tests
         public void Job03_TypeWideCapacityOnTheGroundTab()
         {
             var game = TestGame.Start();
-            SetOwnCapacity(game, 2, "700");
+            game.SetOwnCapacity(2, "700");
             game.Execute("close");
             OpenTab(game, "Storage Ground");
 
@@ -237,7 +227,7 @@ namespace StoragePP.Tests
         public void Job11_OneStorageCapacityAndAllowAll()
         {
             var game = TestGame.Start();
-            SetOwnCapacity(game, 1, "900");
+            game.SetOwnCapacity(1, "900");
             Assert.Contains("Override active: 900", game.Show());
             Assert.Contains("#1 StorageUnit: capacity 900,", game.Describe());
             Assert.Contains("#2 StorageUnit: capacity 180,", game.Describe());
@@ -261,7 +251,7 @@ namespace StoragePP.Tests
         public void Job12_OneThermalStorage()
         {
             var game = TestGame.Start();
-            SetOwnCapacity(game, 7, "5000");
+            game.SetOwnCapacity(7, "5000");
             Assert.Contains("#7 ThermalStorage: heat 0/5000", game.Describe());
             game.Click("Reset", game.Find("Set"));
             Assert.Contains("#7 ThermalStorage: heat 0/1000", game.Describe());
@@ -271,7 +261,7 @@ namespace StoragePP.Tests
         public void Job13_OneCargoDepotModule()
         {
             var game = TestGame.Start();
-            SetOwnCapacity(game, 14, "450");
+            game.SetOwnCapacity(14, "450");
             Assert.Contains("#14 CargoDepotModuleLoose: capacity 450", game.Describe());
             game.Click("Reset", game.Find("Set"));
             Assert.Contains("#14 CargoDepotModuleLoose: capacity 200", game.Describe());
@@ -281,13 +271,13 @@ namespace StoragePP.Tests
         public void Job14_OneTrainOrFuelModule()
         {
             var game = TestGame.Start();
-            SetOwnCapacity(game, 9, "333");
+            game.SetOwnCapacity(9, "333");
             Assert.Contains("#9 TrainStationUnit: capacity 333, buffer ConstructionParts 0/333", game.Describe());
             Assert.Contains("#10 TrainStationLoose: capacity 200,", game.Describe());
             game.Click("Reset", game.Find("Set"));
             Assert.Contains("#9 TrainStationUnit: capacity 120, buffer ConstructionParts 0/120", game.Describe());
 
-            SetOwnCapacity(game, 13, "77");
+            game.SetOwnCapacity(13, "77");
             Assert.Contains("#13 TrainStationFuel: buffers Diesel 0/77, Water 0/77, Exhaust 0/77", game.Describe());
 
             // Within the panel's 250 ms poll, however the mod was loaded before (job 23 checks it at once).
@@ -300,7 +290,7 @@ namespace StoragePP.Tests
         public void Job15_CopySettings()
         {
             var game = TestGame.Start();
-            SetOwnCapacity(game, 1, "900");
+            game.SetOwnCapacity(1, "900");
 
             game.Execute("copy 1 2");
 
@@ -311,8 +301,8 @@ namespace StoragePP.Tests
         public void Job16_OverridesSurviveUpgradesAndRecomputes()
         {
             var game = TestGame.Start();
-            SetOwnCapacity(game, 1, "900");
-            SetOwnCapacity(game, 9, "333");
+            game.SetOwnCapacity(1, "900");
+            game.SetOwnCapacity(9, "333");
             game.Execute("close");
 
             OpenTab(game, "Storage Trains");
@@ -386,7 +376,7 @@ namespace StoragePP.Tests
         public void Job20_PerSaveSettingsAndMigration()
         {
             var game = TestGame.Start("Save A");
-            SetOwnCapacity(game, 1, "900");
+            game.SetOwnCapacity(1, "900");
             PlayerPrefs.SetString("SPP_InstanceCaps", "2=650");
 
             game = TestGame.Start("Save B", keepSettings: true);

@@ -151,10 +151,10 @@ namespace StoragePP.Tests
         public void InstanceOverridesWinOverTypeValue()
         {
             var game = TestGame.Start();
-            SetOwn(game, 1, "999");
-            SetOwn(game, 7, "1500");
-            SetOwn(game, 9, "150");
-            SetOwn(game, 14, "333");
+            game.SetOwnCapacity(1, "999");
+            game.SetOwnCapacity(7, "1500");
+            game.SetOwnCapacity(9, "150");
+            game.SetOwnCapacity(14, "333");
             game.Execute("close");
             game.Execute("key LeftAlt+W");
             game.TypeInRow("Unit storage", "500");
@@ -403,16 +403,6 @@ namespace StoragePP.Tests
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllLines(path, lines);
-        }
-
-        // Sets a building's own capacity in its inspector's Custom Capacity panel.
-        private static void SetOwn(Game game, int id, string capacity)
-        {
-            game.Execute("inspect " + id);
-            if (!game.Show().Contains("Enter capacity")) game.Click("Custom Capacity");
-            int field = game.Find("Enter capacity");
-            game.Execute("type " + field + " " + capacity);
-            game.Click("Set", field);
         }
 
         private const string CaptureKey = "CyleRio_KeybindCapturingFrame";

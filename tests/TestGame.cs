@@ -83,6 +83,16 @@ namespace StoragePP.Tests
 
         public static void Click(this Game game, string text, int after = 0) => game.Execute("click " + game.Find(text, after));
 
+        /// <summary>Sets one building's own capacity from its inspector's Custom Capacity panel.</summary>
+        public static void SetOwnCapacity(this Game game, int id, string value)
+        {
+            game.Execute("inspect " + id);
+            if (!game.Show().Contains("Enter capacity...")) game.Click("Custom Capacity");
+            int field = game.Find("Enter capacity...");
+            game.Execute("type " + field + " " + value);
+            game.Click("Set", field);
+        }
+
         /// <summary>Types into the row's "New..." field of the row named 'row'.</summary>
         public static void TypeInRow(this Game game, string row, string value, string field = "New...")
         {
