@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using StoragePP.Example;
 using UnityEngine;
@@ -32,8 +33,10 @@ namespace StoragePP.Tests
             Directory.CreateDirectory(ConfigRoot);
         }
 
-        public static string SettingsDir => Path.Combine(ConfigRoot, "Captain of Industry", "Bradelin++ Saved settings");
-        public static string StorageSettingsDir => Path.Combine(SettingsDir, "Storage++ Saved settings");
+        // The folders the mod itself names.
+        public static string StorageSettingsDir => (string)typeof(StoragePPManager)
+            .GetField("MachineStorageSettingsDir", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        public static string SettingsDir => Path.GetDirectoryName(StorageSettingsDir);
 
         /// <summary>
         /// A new game as after a fresh start of the process: the previous game's mod disposed, the
