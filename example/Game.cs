@@ -262,38 +262,32 @@ namespace StoragePP.Example
         {
             IEntity entity = Find(id);
             if (entity == null) return "No building " + id;
-            UiComponent inspector;
             switch (entity)
             {
-                case Storage s: inspector = Inspector(() => new StorageInspector(Protos)); CloseOthers(inspector); ((StorageInspector)inspector).Show(s); break;
-                case ThermalStorage t: inspector = Inspector(() => new ThermalStorageInspector()); CloseOthers(inspector); ((ThermalStorageInspector)inspector).Show(t); break;
-                case CargoDepotModule c: inspector = Inspector(() => new CargoDepotModuleInspector()); CloseOthers(inspector); ((CargoDepotModuleInspector)inspector).Show(c); break;
-                case TrainStationModule m: inspector = Inspector(() => new TrainStationModuleInspector()); CloseOthers(inspector); ((TrainStationModuleInspector)inspector).Show(m); break;
-                case TrainStationFuel f: inspector = Inspector(() => new TrainStationFuelInspector()); CloseOthers(inspector); ((TrainStationFuelInspector)inspector).Show(f); break;
+                case Storage s: Open(() => new StorageInspector(Protos), s); break;
+                case ThermalStorage t: Open(() => new ThermalStorageInspector(), t); break;
+                case CargoDepotModule c: Open(() => new CargoDepotModuleInspector(), c); break;
+                case TrainStationModule m: Open(() => new TrainStationModuleInspector(), m); break;
+                case TrainStationFuel f: Open(() => new TrainStationFuelInspector(), f); break;
                 default: return "The game has no inspector for " + entity;
-            }
-            if (_openInspector != inspector)
-            {
-                _openInspector = inspector;
-                Root.AddComponent(inspector);
-                Escape.AddEscHandler(inspector, CloseInspector);
             }
             return "";
         }
 
-        private UiComponent Inspector<T>(Func<T> create) where T : UiComponent
+        // Shows the inspector of that kind (made once) for the entity, closing another one first.
+        private void Open<T, TEntity>(Func<T> create, TEntity entity) where T : EntityInspector<TEntity> where TEntity : class, IEntity
         {
             if (!_inspectors.TryGetValue(typeof(T), out UiComponent inspector))
             {
                 inspector = create();
                 _inspectors[typeof(T)] = inspector;
             }
-            return inspector;
-        }
-
-        private void CloseOthers(UiComponent inspector)
-        {
             if (_openInspector != null && _openInspector != inspector) CloseInspector();
+            ((T)inspector).Show(entity);
+            if (_openInspector == inspector) return;
+            _openInspector = inspector;
+            Root.AddComponent(inspector);
+            Escape.AddEscHandler(inspector, CloseInspector);
         }
 
         public void CloseInspector()
