@@ -23,10 +23,10 @@ namespace StoragePP
     public static class CargoModuleInstancePatch
     {
         /// <summary>
-        /// One entry per inspector instance. Entries are never removed, so each inspector and its
-        /// controls are kept for the life of the process.
+        /// One entry per inspector instance. An entry goes with its inspector, so an inspector the
+        /// game drops is not kept alive with its controls.
         /// </summary>
-        private static readonly Dictionary<object, InspectorState> s_states = new Dictionary<object, InspectorState>();
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, InspectorState> s_states = new System.Runtime.CompilerServices.ConditionalWeakTable<object, InspectorState>();
         private static MethodInfo s_addPanelMethod;
         private static PropertyInfo s_entityProp;
         private static Type s_inspectorType;
@@ -106,7 +106,7 @@ namespace StoragePP
             // type gets a panel.
             if (__instance.GetType() != s_inspectorType) return;
             // Guards against adding a second panel to the same inspector.
-            if (s_states.ContainsKey(__instance)) return;
+            if (s_states.TryGetValue(__instance, out _)) return;
             try { AddCapacityPanel(__instance); }
             catch (Exception) { }
         }
@@ -177,7 +177,7 @@ namespace StoragePP
                 Panel = panel,
                 LastEntityId = -1,
             };
-            s_states[inspector] = state;
+            s_states.AddOrUpdate(inspector, state);
 
             setButton.OnClick(() =>
             {

@@ -36,10 +36,11 @@ namespace StoragePP
 
         /// <summary>
         /// Keyed by inspector instance, so one inspector that gets reused for different storages
-        /// keeps a single panel. Entries are never removed.
+        /// keeps a single panel. An entry goes with its inspector, so a dropped inspector is not
+        /// kept alive.
         /// </summary>
-        private static readonly Dictionary<object, InspectorState> s_states =
-            new Dictionary<object, InspectorState>();
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, InspectorState> s_states =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<object, InspectorState>();
         private static MethodInfo s_addPanelMethod;
         private static PropertyInfo s_entityProp;
         private static Type s_inspectorType;
@@ -150,7 +151,7 @@ namespace StoragePP
                 return;
             }
             // Guards against building a second panel for the same instance.
-            if (s_states.ContainsKey(__instance))
+            if (s_states.TryGetValue(__instance, out _))
             {
                 return;
             }
@@ -272,7 +273,7 @@ namespace StoragePP
             // -1 matches the id the poll uses when no entity is present, so nothing is refreshed
             // until a real entity is shown.
             state.LastEntityId = -1;
-            s_states[inspector] = state;
+            s_states.AddOrUpdate(inspector, state);
 
             setBtn.OnClick(() =>
             {

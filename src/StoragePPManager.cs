@@ -769,7 +769,8 @@ namespace StoragePP
             {
                 if ((entity as IStaticEntity)?.Id.Value == entityId)
                 {
-                    ApplyThermalOverrideToEntity(entity, null);
+                    // Back to the type-wide heat override where one is set, else the game's figure.
+                    ApplyThermalOverrideToEntity(entity, _thermalProtoHeatOverride > 0 ? _thermalProtoHeatOverride : (int?)null);
                     return;
                 }
             }

@@ -367,9 +367,9 @@ public class StoragePPWindow : Column
         _trainsListContainer?.Clear();
         _shipListContainer?.Clear();
 
+        // Typed values are kept: a search rebuilds the rows, and each shows its value again.
         _currentCapLabels.Clear();
         _capacityFields.Clear();
-        _capacityValues.Clear();
 
         BuildFamilyList(_groundListContainer, _groundFilter,
             e => !e.IsTrainStation && !e.IsTrainFuel && !e.IsCargoDepot && !e.IsCargoShip);
@@ -464,6 +464,8 @@ public class StoragePPWindow : Column
         textField.CharLimit(8);
         textField.Width(new Px(170));
         GrowShare(textField, 1.4f);
+        if (_capacityValues.TryGetValue(rowKey, out string typed) && textField.RootElement is UnityEngine.UIElements.TextField typedField)
+            typedField.SetValueWithoutNotify(typed);
         textField.OnValueChanged(value =>
         {
             _capacityValues[rowKey] = value ?? "";
@@ -597,6 +599,8 @@ public class StoragePPWindow : Column
             textField.CharLimit(6);
             textField.Width(new Px(170));
             GrowShare(textField, 1.4f);
+            if (_throughputValues.TryGetValue(entryCopy.ProtoObj, out string typed) && textField.RootElement is UnityEngine.UIElements.TextField typedField)
+                typedField.SetValueWithoutNotify(typed);
             textField.OnValueChanged(value =>
             {
                 _throughputValues[entryCopy.ProtoObj] = value ?? "";
@@ -725,7 +729,7 @@ public class StoragePPWindow : Column
         _throughputValues.Clear();
         ClearThroughputFields();
         RefreshCapLabels();
-        RebuildThroughputList();
+        RebuildThroughputList((_throughputSearchField.RootElement as UnityEngine.UIElements.TextField)?.value?.Trim() ?? "");
 
         _statusLabel.Value(Loc(_manager.LastStatus));
         _statusLabel.Color(COLOR_NOTE);

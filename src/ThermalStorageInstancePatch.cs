@@ -25,8 +25,9 @@ namespace StoragePP
     {
         /// <summary>
         /// Keyed by inspector object, so each inspector instance holds at most one injected panel.
+        /// An entry goes with its inspector, so a dropped inspector is not kept alive.
         /// </summary>
-        private static readonly Dictionary<object, InspectorState> s_states = new Dictionary<object, InspectorState>();
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, InspectorState> s_states = new System.Runtime.CompilerServices.ConditionalWeakTable<object, InspectorState>();
         private static MethodInfo s_addPanelMethod;
         private static PropertyInfo s_entityProp;
         private static Type s_inspectorType;
@@ -137,10 +138,10 @@ namespace StoragePP
         public static void CtorPostfix(object __instance)
         {
             // A derived inspector chaining to this constructor would also trigger the postfix;
-            // only the exact type gets a panel. ContainsKey stops a second panel if the postfix
+            // only the exact type gets a panel. The lookup stops a second panel if the postfix
             // fires twice for one instance.
             if (__instance.GetType() != s_inspectorType) return;
-            if (s_states.ContainsKey(__instance)) return;
+            if (s_states.TryGetValue(__instance, out _)) return;
             try { AddCapacityPanel(__instance); }
             catch (Exception) { }
         }
@@ -216,7 +217,7 @@ namespace StoragePP
             var state = new InspectorState { CapField = capField, StatusLabel = statusLabel, Panel = panel };
             // RefreshPanel finds the panel only through this entry, so refreshes before this point
             // do nothing.
-            s_states[inspector] = state;
+            s_states.AddOrUpdate(inspector, state);
 
             setButton.OnClick(() =>
             {

@@ -44,10 +44,10 @@ namespace StoragePP
         }
 
         /// <summary>
-        /// Keyed by inspector instance, so one panel is built per inspector and entries are never
-        /// removed here.
+        /// Keyed by inspector instance, so one panel is built per inspector; an entry goes with its
+        /// inspector, so a dropped inspector is not kept alive.
         /// </summary>
-        private static readonly Dictionary<object, InspectorState> s_states = new Dictionary<object, InspectorState>();
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, InspectorState> s_states = new System.Runtime.CompilerServices.ConditionalWeakTable<object, InspectorState>();
 
         public static void TryApply(Harmony harmony)
         {
@@ -127,7 +127,7 @@ namespace StoragePP
             // registered types are handled.
             if (!s_types.Contains(__instance.GetType())) return;
             // Guards against a second run for the same instance adding a duplicate panel.
-            if (s_states.ContainsKey(__instance)) return;
+            if (s_states.TryGetValue(__instance, out _)) return;
             try { AddCapacityPanel(__instance); }
             catch (Exception) { }
         }
@@ -208,7 +208,7 @@ namespace StoragePP
             // LastEntityId starts at -1, the same value the poll uses for no entity, so an
             // inspector with no entity is not refreshed on the first tick.
             var state = new InspectorState { CapField = capField, StatusLabel = statusLabel, Panel = panel, LastEntityId = -1 };
-            s_states[inspector] = state;
+            s_states.AddOrUpdate(inspector, state);
 
             btnSet.OnClick(() =>
             {

@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using StoragePP.Example;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace StoragePP.Tests
@@ -63,11 +64,13 @@ namespace StoragePP.Tests
             game.Execute("close");
             OpenTab(game, "Storage Ground");
 
+            // A value typed before a search stays in its field through it.
+            game.TypeInRow("Unit storage", "500");
             game.Execute("type " + game.Find("Search storages...") + " Unit");
             Assert.Contains("Unit storage", game.Show());
             Assert.DoesNotContain("Loose storage", game.Show());
             game.Execute("type " + game.Find("Search storages...") + " ");
-            game.TypeInRow("Unit storage", "500");
+            Assert.Contains("field: \"500\"", game.Show());
             game.TypeInRow("Thermal storage", "2000");
             game.TypeInRow("Unsorted", "90");
             game.TypeInRow("Sorted", "70");
@@ -153,6 +156,9 @@ namespace StoragePP.Tests
             OpenTab(game, "Throughput");
 
             game.TypeInRow("Unit storage", "600");
+            // A search rebuilds the rows; the typed value stays in its field.
+            game.Execute("type " + game.Find("Search storages...") + " Unit");
+            Assert.Contains("field: \"600\"", game.Show());
             game.TypeInRow("Train station unit module", "1200");
             game.Click("Apply All Changes");
 
@@ -168,6 +174,10 @@ namespace StoragePP.Tests
             Assert.Contains("TrainStationUnit: 2 every 4 ticks", figures);
             Assert.Contains("TrainStationUnit_ELEC: 2 every 4 ticks", figures);
             Assert.Equal("Current: 300/60s", Current(game, "Train station unit module"));
+
+            // Reset All keeps the search in force.
+            game.Click("Reset All");
+            Assert.DoesNotContain("Loose storage", game.Show());
         }
 
         [Fact] // Job 8: the machine storage slider grows every machine's buffers; 0% gives the game's sizes.
@@ -255,6 +265,17 @@ namespace StoragePP.Tests
             Assert.Contains("#7 ThermalStorage: heat 0/5000", game.Describe());
             game.Click("Reset", game.Find("Set"));
             Assert.Contains("#7 ThermalStorage: heat 0/1000", game.Describe());
+
+            // With a type-wide heat capacity, a reset building falls back to it.
+            game.SetOwnCapacity(7, "5000");
+            game.Execute("close");
+            OpenTab(game, "Storage Ground");
+            game.TypeInRow("Thermal storage", "2000");
+            game.Click("Apply All Changes");
+            game.Execute("key Escape");
+            game.Execute("inspect 7");
+            game.Click("Reset", game.Find("Set"));
+            Assert.Contains("#7 ThermalStorage: heat 0/2000", game.Describe());
         }
 
         [Fact] // Job 13: one cargo depot module's capacity from its inspector.
@@ -370,6 +391,21 @@ namespace StoragePP.Tests
             Assert.Equal(1350f, WindowWidth());
             Assert.Equal(1320f, TabWidth());
             Assert.Contains("width=0", File.ReadAllText(sizeFile));
+
+            // A drag that lost its pointer capture ends at pointer up, and one cut off without a
+            // pointer up ends when a new game builds the window: the camera edge-pans again.
+            game.Element(grip).SendEvent(new PointerDownEvent { button = 0, clickCount = 1 });
+            game.Element(grip).ReleasePointer(0);
+            game.Element(grip).SendEvent(new PointerUpEvent { button = 0 });
+            Input.mousePosition = new Vector2(Screen.width - 1, Screen.height / 2f);
+            game.Execute("wait 0.5");
+            Assert.True(game.Camera.Position.x > 5f);
+            game.Element(grip).SendEvent(new PointerDownEvent { button = 0, clickCount = 1 });
+            game = TestGame.Start();
+            game.Execute("key LeftAlt+W");
+            Input.mousePosition = new Vector2(Screen.width - 1, Screen.height / 2f);
+            game.Execute("wait 0.5");
+            Assert.True(game.Camera.Position.x > 5f);
         }
 
         [Fact] // Job 20: each save keeps its own instance overrides; a legacy PlayerPrefs value moves into the files once.

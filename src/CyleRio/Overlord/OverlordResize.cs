@@ -112,6 +112,7 @@ namespace CyleRio.Overlord
                 frame.Add(grip);
                 s_grip = grip;
                 // A drag cut off without a pointer up would otherwise leave IsDragging true.
+                s_pointerId = -1;
                 SetDragActive(false); // reset stale state
                 UpdateGripVisibility(window.ActiveModId);
 
@@ -165,8 +166,9 @@ namespace CyleRio.Overlord
         private static bool EdgePanPrefix(ref bool __result)
         {
             // With no drag active the original edge-pan runs; during a drag it is skipped and
-            // reports false.
-            if (s_pointerId < 0) return true;
+            // reports false. IsDragging also sees a drag of another assembly's grip, whose copy of
+            // this prefix may be the one installed.
+            if (!IsDragging) return true;
             __result = false;
             return false;
         }
@@ -252,7 +254,14 @@ namespace CyleRio.Overlord
         private static void OnPointerUp(PointerUpEvent evt)
         {
             if (s_grip == null || evt.pointerId != s_pointerId) return;
-            if (!s_grip.RootElement.HasPointerCapture(evt.pointerId)) return;
+            // A drag whose capture was lost ends here too, without taking the release point.
+            if (s_grip.RootElement.HasPointerCapture(evt.pointerId))
+            {
+                // Apply takes one move a frame, so the release point puts back a move it dropped.
+                s_lastApplyFrame = -1;
+                Vector2 delta = ((Vector2)evt.position - s_dragStart) * UiScale();
+                Apply(s_dragBaseWidth + Mathf.RoundToInt(delta.x), s_dragBaseHeight + Mathf.RoundToInt(delta.y));
+            }
 
             // The capture is released and the drag flag cleared before saving, so IsDragging is
             // already false when the handlers run.
