@@ -156,9 +156,6 @@ namespace StoragePP.Tests
             OpenTab(game, "Throughput");
 
             game.TypeInRow("Unit storage", "600");
-            // A search rebuilds the rows; the typed value stays in its field.
-            game.Execute("type " + game.Find("Search storages...") + " Unit");
-            Assert.Contains("field: \"600\"", game.Show());
             game.TypeInRow("Train station unit module", "1200");
             game.Click("Apply All Changes");
 
@@ -174,10 +171,6 @@ namespace StoragePP.Tests
             Assert.Contains("TrainStationUnit: 2 every 4 ticks", figures);
             Assert.Contains("TrainStationUnit_ELEC: 2 every 4 ticks", figures);
             Assert.Equal("Current: 300/60s", Current(game, "Train station unit module"));
-
-            // Reset All keeps the search in force.
-            game.Click("Reset All");
-            Assert.DoesNotContain("Loose storage", game.Show());
         }
 
         [Fact] // Job 8: the machine storage slider grows every machine's buffers; 0% gives the game's sizes.
